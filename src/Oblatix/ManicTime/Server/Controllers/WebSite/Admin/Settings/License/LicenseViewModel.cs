@@ -1,0 +1,15 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
+{
+    /// <summary>
+    /// Current licensing shown to administrators. LicenseType is "trial" or "license".
+    /// </summary>
+    public class LicenseViewModel
+    {
+        public string LicenseType { get; set; }
+        public string LicenseName { get; set; }
+        public string LicenseKey { get; set; }
+        public DateTime? FreeUpgradeExpirationDate { get; set; }
+        public int? Quantity { get; set; }
+        public string LicenseKeyHash { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using Microsoft.AspNetCore.Builder;
+using System;
+
+namespace Oblatix.ManicTime.Server.Ui;
+
+public static class UiConfigurationExtensions
+{
+	public static IApplicationBuilder UseUi(this IApplicationBuilder app)
+	{
+		// Must run after routing, since the middleware reads route values.
+		return app.UseMiddleware<UiRequestAuthenticationMiddleware>(Array.Empty<object>());
+	}
+}
