@@ -124,6 +124,8 @@ namespace Server.Shell
                 _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
+                _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+                _startupServiceController.StartAllServicesAsync(CancellationToken.None).GetAwaiter().GetResult();
 
                 return start && _webHost.Start() ? _webHost.Url : null;
             }
@@ -142,6 +144,11 @@ namespace Server.Shell
                 }
             }
 
+        }
+
+        public void Start(CancellationToken cancellationToken)
+        {
+            Initialize<Startup>(new ServerStartupArguments(), [], start: !cancellationToken.IsCancellationRequested);
         }
 
         public void Shutdown()

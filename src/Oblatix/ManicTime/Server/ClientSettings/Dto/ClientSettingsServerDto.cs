@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+public class ClientSettingsServerDto
+{
+    public string? Url { get; set; }
+    public string? Username { get; set; }
+    public string? Password { get; set; }
+}

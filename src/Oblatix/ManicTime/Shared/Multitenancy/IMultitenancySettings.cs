@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Multitenancy;
+
+public interface IMultitenancySettings
+{
+    bool Enabled { get; }
+}

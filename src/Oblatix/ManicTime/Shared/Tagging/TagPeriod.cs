@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Tagging;
+
+public record TagPeriod(DateTime StartTime, DateTime EndTime, string Tags);

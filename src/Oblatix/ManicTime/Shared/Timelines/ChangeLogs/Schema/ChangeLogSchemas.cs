@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
+
+public static class ChangeLogSchemas
+{
+    public static readonly ChangeLogSchema Application = new(new ChangeLogSchemaType("Applications"));
+    public static readonly ChangeLogSchema Document = new(new ChangeLogSchemaType("Documents"));
+    public static readonly ChangeLogSchema ComputerUsage = new(new ChangeLogSchemaType("ComputerUsage"));
+    public static readonly ChangeLogSchema Tag = new(new ChangeLogSchemaType("Tags"));
+}
