@@ -18,7 +18,7 @@ internal class ClientLicensingUpdater(
     {
         // Only key tokens are checked against known license details; other kinds are written
         // without a lookup.
-        if (token.Kind == LicenseTokenKind.Key)
+        if (token.Kind == LicenseKind.KeyValueLicenseKey)
         {
             var licenseDetails = clientSettingsService.FindLicenseDetails(token.Prefix, token.Suffix);
             if (licenseDetails == null)

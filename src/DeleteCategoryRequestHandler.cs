@@ -9,14 +9,16 @@ internal static class CipherSetup
     {
         string key = "TripleDesKeyPlaceholder!";
         TripleDesCipher.SetKey(key.Select(c => (byte)c).ToArray());
-        XmlEncryptionHelper.SetKeyBytes(Convert.FromBase64String("Base64KeyPlaceholder"));
+        // A placeholder of a size AES takes: 16 bytes.
+        XmlEncryptionHelper.SetKeyBytes(Convert.FromBase64String("Base64KeyPlaceholderAA=="));
     }
 
     internal static void InitializeIv()
     {
         string iv = "IV_PLACE";
         TripleDesCipher.SetIv(iv.Select(c => (byte)c).ToArray());
-        XmlEncryptionHelper.SetIvBytes(Convert.FromBase64String("Base64IvPlaceholder="));
+        // A placeholder of the size AES takes: 16 bytes.
+        XmlEncryptionHelper.SetIvBytes(Convert.FromBase64String("Base64IvPlaceholderAAA=="));
     }
 }
 

@@ -22,7 +22,7 @@ internal static class HexDecoder
         }
         // The output array has one slot per input character.
         byte[] bytes = new byte[text.Length];
-        for (int index = 0; index < bytes.Length; index += 2)
+        for (int index = 0; index < bytes.Length; index++)
         {
             bytes[index] = DecodeChar(text[index]);
         }

@@ -32,7 +32,7 @@ internal class LicenseResolver
         
         
         // Prefix and suffix are already trimmed by the token.
-        var licenceRequestData = _clientSettingsService.GetLicenseDetails( licenceRequestDetails.Prefix, licenceRequestDetails.Suffix );
+        var licenceRequestData = _clientSettingsService.FindLicenseDetails( licenceRequestDetails.Prefix, licenceRequestDetails.Suffix );
         // Protection on manual database input or extraction result
         if ( licenceRequestData is null ) return null;
         

@@ -18,9 +18,8 @@ internal record LicenseToken( LicenseKind Kind, string? Prefix, string? Suffix )
         if ( ( Kind == LicenseKind.KeyValueLicenseKey )
             && ( !string.IsNullOrEmpty( Prefix ) ) && ( !string.IsNullOrEmpty( Suffix ) ) )
         {
-            // Joins with '=', whereas parsing splits on ':', so a formatted key does not parse
-            // back into prefix and suffix.
-            return $"{ Prefix }={ Suffix }";
+            // Joins with ':', which parsing splits on.
+            return $"{ Prefix }:{ Suffix }";
         }
         
         // Empty whenever either part is missing or blank after trimming.

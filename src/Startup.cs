@@ -6,7 +6,9 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
@@ -29,6 +31,8 @@ public class Startup(IContainer container, IConfiguration configuration)
         services.AddAuthorization();
         services.AddAppInsights(configuration);
         services.ConfigureDataProtection(container);
+        // The container already has the file logger; a second one would write every line twice.
+        services.RemoveAll<ILoggerProvider>();
         return new AutofacServiceProvider(container.BeginLifetimeScope(builder => builder.Populate(services)));
     }
 

@@ -117,7 +117,7 @@ namespace Server.Shell
 
             try
             {
-                Console.WriteLine(
+                ConsoleWriter.Info(
                     "ManicTime Server " + Oblatix.ManicTime.Shared.SystemInformation.SystemInfo.Current.ApplicationVersionString + " started.");
                 StorageConfigurationStartupService.DefaultProviderName = "SQLite";
                 ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
@@ -160,7 +160,7 @@ namespace Server.Shell
         {
             if (!Directory.Exists(dir))
             {
-                Console.WriteLine("Creating directory: {0}", dir);
+                ConsoleWriter.Info("Creating directory: " + dir);
                 Directory.CreateDirectory(dir);
             }
         }

@@ -1,7 +1,9 @@
 using Oblatix.ManicTime.Shared;
 using Microsoft.ApplicationInsights.AspNetCore.Extensions;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.ApplicationInsights.Channel;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -11,6 +13,24 @@ namespace Oblatix.ManicTime.Server.AppInsights;
 
 public static class AppInsightsConfigurationExtensions
 {
+    /// <summary>
+    /// Telemetry runs through the processor chain and ends in LocalTelemetryChannel; the modules
+    /// that would reach other hosts are off. Adaptive sampling is off so that only the sampling
+    /// that ConfigureAppInsights sets up applies.
+    /// </summary>
+    public static IServiceCollection AddAppInsights(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.Configure<AppInsightsSamplingSettings>(configuration.GetSection("AppInsightsSampling"));
+        services.AddSingleton<ITelemetryChannel, LocalTelemetryChannel>();
+        return services.AddApplicationInsightsTelemetry(options =>
+        {
+            options.EnableAdaptiveSampling = false;
+            options.EnableQuickPulseMetricStream = false;
+            options.EnableAzureInstanceMetadataTelemetryModule = false;
+            options.EnableAppServicesHeartbeatTelemetryModule = false;
+        });
+    }
+
     public static IApplicationBuilder ConfigureAppInsights(this IApplicationBuilder app)
     {
         var settings = app.ApplicationServices.GetService<IOptions<AppInsightsSamplingSettings>>()!.Value;

@@ -1,4 +1,6 @@
 using Autofac;
+using Microsoft.AspNetCore.Http;
+using Oblatix.ManicTime.Server.Web;
 
 namespace Oblatix.ManicTime.Server.Links
 {
@@ -8,6 +10,10 @@ namespace Oblatix.ManicTime.Server.Links
         {
             // A new Uris is created for each resolution, which is the Autofac default.
             builder.RegisterType<Uris>().As<IUris>();
+            builder.RegisterType<UrlHelper>().SingleInstance();
+            // Every HttpContextAccessor reads the same async-local request, so this one also serves
+            // code resolved outside ASP.NET's scope.
+            builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
         }
     }
 }

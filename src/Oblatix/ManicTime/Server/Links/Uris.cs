@@ -94,10 +94,9 @@ namespace Oblatix.ManicTime.Server.Links
 
         public string TimelineUpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime, RandomSequence? updatedAfterTimestamp)
         {
-            // Without a timestamp the plain activities link carries no query, so the Replace calls
-            // below find nothing to change and fromTime and toTime are dropped.
+            // Without a timestamp the link carries only fromTime and toTime.
             var timelineUri = updatedAfterTimestamp is null
-                ? TimelineActivities(timelineKey)
+                ? CreateUri("timelines/" + timelineKey + "/activities", "fromTime", "toTime")
                 : CreateUri("timelines/" + timelineKey + "/activities", "fromTime", "toTime", "updatedAfterTimestamp");
 
             // Times are written in XML format with no zone conversion, e.g. 2020-01-02T03:04:05.

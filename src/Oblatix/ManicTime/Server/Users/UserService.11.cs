@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Server.Users
             // Users are updated one after another, so directory lookups never overlap; an
             // exception for one user stops the remaining users.
             foreach (var user in users)
-                await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+                await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
         }
     }
 }

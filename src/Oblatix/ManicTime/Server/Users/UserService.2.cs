@@ -1,6 +1,4 @@
-using Oblatix.ManicTime.Shared.Http.Users;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utils;
 
 namespace Oblatix.ManicTime.Server.Users;
 

@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;
@@ -18,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Users
             }
 
             var lockSecret = TripleDesCipher.Encrypt(user.LockSecret);
-            var isBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            var isBelowLicenseLimit = await IsFullyLicensedAsync(cancellationToken).ConfigureAwait(false);
             var newUser = ServerUser.CreateNew("ManicTime", user.UserKey, user.Username, user.DisplayName, null, null, null, lockSecret, 1, null);
 
             if (!isBelowLicenseLimit)
@@ -67,7 +68,7 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task<bool> HasUserPermissionsAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken)
         {
             var authType = _globalAppSettings.GetSnapshot().AuthenticationType();
-            var belowLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            var belowLimit = await IsFullyLicensedAsync(cancellationToken).ConfigureAwait(false);
             var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authType, currentUserId, belowLimit));
 
             return usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);

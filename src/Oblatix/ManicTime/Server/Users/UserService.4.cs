@@ -25,7 +25,7 @@ namespace Oblatix.ManicTime.Server.Users
                 {
                     user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
 
-                    await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                    await DeleteUserDataAsync(user, cancellationToken).ConfigureAwait(false);
                 }
             }
         }

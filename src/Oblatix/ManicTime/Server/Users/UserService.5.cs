@@ -4,9 +4,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Model;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Settings;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -17,7 +16,7 @@ public partial class UserService : IUserService
     {
         var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
         // Evaluated once for the whole batch, so every user gets the same create permission.
-        var canCreateUser = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var canCreateUser = await IsFullyLicensedAsync(cancellationToken).ConfigureAwait(false);
         var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, canCreateUser));
 
         return users.ToDictionary(
@@ -70,14 +69,14 @@ public partial class UserService : IUserService
 
             // Checked before saving, so the count does not yet include this user. A user created
             // at the limit is stored archived rather than refused.
-            var shouldBeArchived = !await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            var shouldBeArchived = !await IsFullyLicensedAsync(cancellationToken).ConfigureAwait(false);
             if (shouldBeArchived)
             {
                 user = user.Archive();
             }
 
             user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-            return new GetOrCreateUserResult(user, false);
+            return new GetOrCreateUserResult(user, true);
         }
 
         // Only the username is synced from the source; the stored name and key are kept. A null
@@ -88,6 +87,6 @@ public partial class UserService : IUserService
             user = await _userDatabase.SaveAsync(user.Update(username: userSource.Username ?? "", name: user.Name, userKey: user.UserKey), cancellationToken).ConfigureAwait(false);
         }
 
-        return new GetOrCreateUserResult(user, true);
+        return new GetOrCreateUserResult(user, false);
     }
 }

@@ -12,7 +12,7 @@ namespace Oblatix.ManicTime.Server.Users
     {
         public async Task<bool> IsFullyLicensedAsync(CancellationToken cancellationToken = default)
         {
-            var licenses = _licenseReader.Read();
+            var licenses = _licenseReader.Resolve();
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
     
             var currentUsersCount = users.Length;
@@ -58,7 +58,7 @@ namespace Oblatix.ManicTime.Server.Users
             using var ___ = Profiler.Task("UserService.RemoveAllDeletedUserReferences");
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
             foreach (var user in users.Where(a => a.Deleted))
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await DeleteUserDataAsync(user, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 

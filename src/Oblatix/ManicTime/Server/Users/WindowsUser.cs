@@ -16,6 +16,11 @@ public class WindowsUser : IUserSource
 
 	public string UserKey { get; }
 
+	/// <summary>
+	/// The security identifier, which is the key.
+	/// </summary>
+	public string WindowsIdentity => UserKey;
+
 	public string Username { get; }
 
 	/// <summary>

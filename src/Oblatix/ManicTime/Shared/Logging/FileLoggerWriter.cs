@@ -11,13 +11,13 @@ namespace Oblatix.ManicTime.Shared.Logging;
 /// </summary>
 public sealed class FileLoggerWriter(string logsDir) : ILoggerProvider
 {
-    private readonly object _syncRoot = new();
+    private static readonly object SyncRoot = new();
 
     public void Write(string category, LogLevel logLevel, string message)
     {
         var now = DateTime.Now;
         var line = now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " [" + logLevel + "] " + category + ": " + message + Environment.NewLine;
-        lock (_syncRoot)
+        lock (SyncRoot)
         {
             Directory.CreateDirectory(logsDir);
             File.AppendAllText(Path.Combine(logsDir, "Server_" + now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".log"), line);

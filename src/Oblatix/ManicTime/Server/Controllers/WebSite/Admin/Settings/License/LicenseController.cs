@@ -72,7 +72,7 @@ public class LicenseController : Controller
 		{
 			// Surrounding whitespace is trimmed so that pasted keys still match. A null name or
 			// key is passed on as null.
-			var obj = _licenseDataProvider.DecryptLicenseKey(licenseName?.Trim(), licenseKey?.Trim());
+			var obj = _licenseDataProvider.FindLicenseDetails(licenseName?.Trim(), licenseKey?.Trim());
 			return (obj == null) ? LicenseCheckResult.InvalidLicenseKey : (obj.IsEnabled ? LicenseCheckResult.Expired : new LicenseCheckResult(null, obj.ExpiryDate?.ToDateTime(TimeOnly.MinValue), obj.UserLimit));
 		}
 		catch (SHA1EncryptionNotSupportedException)

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Ui;
+
+public enum UiRequestAccess
+{
+    Anonymous,
+    Authenticated
+}
