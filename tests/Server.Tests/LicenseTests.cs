@@ -83,7 +83,7 @@ public class LicenseTests
             await Controller(services).Post(new LicensePostViewModel { LicenseType = "trial" }, default);
             Assert.Equal(LicenseToken.Empty, resolver.Resolve()?.Scope);
 
-            await Assert.ThrowsAsync<OperationValidationException>(() =>
+            await Assert.ThrowsAsync<InvalidOperationException>(() =>
                 Controller(services).Post(new LicensePostViewModel { LicenseType = "license", LicenseName = "Someone", LicenseKey = "ABCD" }, default));
             Assert.Equal(LicenseToken.Empty, resolver.Resolve()?.Scope);
         }

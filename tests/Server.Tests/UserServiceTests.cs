@@ -100,7 +100,8 @@ public sealed class UserServiceTests : IDisposable
         Assert.True((await InviteAsync("over@example.com")).Archived);
         Assert.True((await Users.GetOrCreateUserAsync(Windows("9", @"DOM\over"), default)).ServerUser.Archived);
         Assert.False(await Users.IsFullyLicensedAsync());
-        Assert.Equal(active, (await Database.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false })).Length);
+        await Database.SaveAsync((await Database.GetAllUsersAsync())[0].Archive());
+        Assert.True(await Users.IsFullyLicensedAsync());
     }
 
     [Fact]
@@ -170,11 +171,11 @@ public sealed class UserServiceTests : IDisposable
         var bob = await InviteAndUnlockAsync("bob@example.com");
         var windows = (await Users.GetOrCreateUserAsync(Windows("1", @"DOM\w"), default)).ServerUser;
 
-        await Users.ChangeUserEmailAsync(ann.UserId, "new@example.com", default);
+        await Users.ChangeUserEmailAsync(ann.UserId, "New@example.com", default);
         Start();
 
         var changed = await StoredAsync(ann.UserId);
-        Assert.Equal(("new@example.com", "new@example.com", ann.Password), (changed.Username, changed.UserKey, changed.Password));
+        Assert.Equal(("New@example.com", "new@example.com", ann.Password), (changed.Username, changed.UserKey, changed.Password));
         Assert.NotEqual("token", TripleDesCipher.Decrypt(changed.Token!));
         Assert.Equal("bob@example.com", (await StoredAsync(bob.UserId)).Username);
         await Assert.ThrowsAsync<NotFoundException>(() => Users.ChangeUserEmailAsync(999, "x@example.com", default));

@@ -1,7 +1,5 @@
-using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Multitenancy;
 
 namespace Oblatix.ManicTime.Server.Jobs;
 
@@ -9,7 +7,7 @@ namespace Oblatix.ManicTime.Server.Jobs;
 /// Makes updaters of the users' job assignments, kept by tenant: the settings scope of the current
 /// context with multitenancy, else the global one.
 /// </summary>
-public class AssignmentUpdaterFactory(SqliteDatabase database, IMultitenancySettings multitenancySettings)
+public class AssignmentUpdaterFactory(SqliteDatabase database, GlobalAppSettings globalAppSettings)
 {
     internal const string Schema = "CREATE TABLE IF NOT EXISTS Assignments (AssignmentId INTEGER PRIMARY KEY, Tenant TEXT NOT NULL, UserId INTEGER NOT NULL, Data TEXT);";
 
@@ -17,7 +15,7 @@ public class AssignmentUpdaterFactory(SqliteDatabase database, IMultitenancySett
     {
         var assignments = await database.QueryAsync(Schema, "SELECT AssignmentId, UserId FROM Assignments WHERE Tenant = $tenant",
             r => new Assignment(r.GetInt32(0), r.GetInt32(1)), cancellationToken,
-            ("$tenant", ((multitenancySettings.Enabled ? UserContextAccessor.Current?.SettingsScope : null) ?? SettingsScopes.Global).Name)).ConfigureAwait(false);
+            ("$tenant", globalAppSettings.CurrentScope().Name)).ConfigureAwait(false);
         return new AssignmentUpdater(database, assignments);
     }
 }

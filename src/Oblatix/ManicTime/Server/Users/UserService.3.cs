@@ -54,7 +54,7 @@ namespace Oblatix.ManicTime.Server.Users
                 throw new UserNotFoundException();
             }
 
-            serverUser = serverUser.Update(email, serverUser.Name, email);
+            serverUser = serverUser.Update(email, serverUser.Name, email.ToLowerInvariant());
             if (serverUser.Password != null)
             {
                 serverUser = serverUser.ResetPasswordHard(serverUser.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));

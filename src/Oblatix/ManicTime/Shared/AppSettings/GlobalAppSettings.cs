@@ -55,7 +55,7 @@ public class GlobalAppSettings
         return updater;
     }
 
-    private SettingsScope CurrentScope() =>
+    public SettingsScope CurrentScope() =>
         GetSnapshotForGlobalScope().MultitenancyEnabled() ? UserContextAccessor.Current?.SettingsScope ?? SettingsScopes.Global : SettingsScopes.Global;
 
     private sealed class ScopeSettings(GlobalAppSettings settings, SettingsScope scope) : IGlobalAppSettingsUpdater
