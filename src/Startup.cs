@@ -24,7 +24,6 @@ public class Startup(IContainer container, IConfiguration configuration)
 {
     public IServiceProvider ConfigureServices(IServiceCollection services)
     {
-        services.AddHttpContextAccessor();
         services.AddControllers(options => options.Filters.Add<ExceptionStatusCodeFilter>()).AddNewtonsoftJson();
         services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
