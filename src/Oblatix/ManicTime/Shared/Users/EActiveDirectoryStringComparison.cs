@@ -10,12 +10,8 @@ public enum EActiveDirectoryStringComparison
 public static class ActiveDirectoryStringExtensions
 {
     /// <summary>
-    /// Compares directory values such as security identifiers.
+    /// Compares directory values such as security identifiers; ignoring case is the one comparison.
     /// </summary>
     public static bool Equals(this string value, string? other, EActiveDirectoryStringComparison comparison) =>
-        string.Equals(value, other, comparison switch
-        {
-            EActiveDirectoryStringComparison.OrdinalIgnoreCase => StringComparison.OrdinalIgnoreCase,
-            _ => throw new ArgumentOutOfRangeException(nameof(comparison))
-        });
+        string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
@@ -17,15 +18,17 @@ public class UserContextMiddleware(RequestDelegate next)
 {
     public async Task Invoke(HttpContext context, IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, IUserContextScopeFactory userContextScopeFactory)
     {
+        IDisposable? userContextScope = null;
         if (int.TryParse(context.User.FindFirstValue(ClaimTypes.NameIdentifier), out var userId)
             && (await userDatabase.GetUsersAsync(context.RequestAborted, userId).ConfigureAwait(false)).SingleOrDefault() is { } user)
         {
             var token = new AuthorizationToken(await serverRoleDatabase.GetOperationsAsync(userId, context.RequestAborted).ConfigureAwait(false));
-            using var _ = userContextScopeFactory.Create(new UserContext(user, token, SettingsScopes.User(userId)));
-            await next(context).ConfigureAwait(false);
-            return;
+            userContextScope = userContextScopeFactory.Create(new UserContext(user, token, SettingsScopes.User(userId)));
         }
 
-        await next(context).ConfigureAwait(false);
+        using (userContextScope)
+        {
+            await next(context).ConfigureAwait(false);
+        }
     }
 }
