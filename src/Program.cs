@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Threading;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Host.WindowsService;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
@@ -27,6 +30,7 @@ public static class Program
 
     /// <summary>
     /// Starts the server, runs it until the stop handle is set, then stops it.
+    /// As a Windows service, the service manager starts and stops it through WebHostService.
     /// </summary>
     internal static int Run(string[] args, WaitHandle stop)
     {
@@ -43,6 +47,14 @@ public static class Program
         ApplicationLog.Initialize(fileLoggerWriter);
         var appTime = Stopwatch.StartNew();
         var webHostController = new WebHostController(appSettings, fileLoggerWriter, () => appTime.Elapsed);
+        if (OperatingSystem.IsWindows() && HostEnvironment.Type == "WindowsService")
+        {
+            WindowsServiceHelper.Initialize(appSettings);
+            ServiceBase.Run(new WebHostService(webHostController));
+            webHostController.Shutdown();
+            return 0;
+        }
+
         var url = webHostController.Initialize<Startup>(startupArguments, [], start: true);
         ConsoleWriter.Info("Listening on " + url + " (Ctrl+C to stop)");
         stop.WaitOne();
