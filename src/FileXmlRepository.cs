@@ -74,8 +74,9 @@ internal class FileXmlRepository : IXmlRepository
     }
 
     /// <summary>
-    /// On any failure the file is deleted and null is returned. A key that cannot be decrypted, for
-    /// example after the key pair changes, is permanently lost.
+    /// A file that cannot be read, for example while it is locked, throws and is kept. On any other
+    /// failure the file is deleted and null is returned. A key that cannot be decrypted, for example
+    /// after the key pair changes, is permanently lost.
     /// </summary>
     private XElement? GetElementFromFile(string filePath)
     {
@@ -83,7 +84,7 @@ internal class FileXmlRepository : IXmlRepository
         {
             return XmlEncryptionHelper.DecryptXml(File.ReadAllBytes(filePath));
         }
-        catch (Exception e)
+        catch (Exception e) when (e is not IOException and not UnauthorizedAccessException)
         {
             _logger.LogError(e, "Cannot decrypt data protection keys xml file {FilePath}. Upgrading server from version prior to 16.4 may be the cause of this error. To resolve it, please clean your \".DataProtectionKeys\" directory for manual delete friendly names \"Commitments\" and \"Passwords\".", filePath);
 

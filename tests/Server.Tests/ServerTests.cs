@@ -126,7 +126,7 @@ public class ServerTests : IClassFixture<RunningServer>
         Assert.Equal("\"Valid\"", await answer.Content.ReadAsStringAsync());
 
         await _server.CreateUserAsync("locked@example.com", "Locked-1");
-        Assert.Equal(HttpStatusCode.OK, (await _server.SendAsync(HttpMethod.Get, uri, "LOCKED@example.com", "Locked-1")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(HttpMethod.Get, uri, "LOCKED@example.com", "Locked-1")).StatusCode);
         var userService = _server.NewContainer().GetRequiredService<UserService>();
         await userService.LockUserAsync(userService.CreateUserSource("locked@example.com", lockSecret: "again"), default);
         Assert.Equal(HttpStatusCode.Unauthorized, (await _server.SendAsync(HttpMethod.Get, uri, "locked@example.com", "Locked-1")).StatusCode);
@@ -141,7 +141,7 @@ public class ServerTests : IClassFixture<RunningServer>
         Assert.Throws<UnauthorizedAccessException>(() => token.AssertAuthorized(Operation.CreateSetup));
 
         await _server.CreateUserAsync("norole@example.com", "NoRole-1");
-        foreach (var (method, uri) in new[] { (HttpMethod.Get, "/ui-api/screenshotsSettings"), (HttpMethod.Get, "/ui-api/setup"), (HttpMethod.Post, "/ui-api/screenshotsSettings?screenshotsEnabled=true") })
+        foreach (var (method, uri) in new[] { (HttpMethod.Get, "/ui-api/screenshotsSettings"), (HttpMethod.Get, "/ui-api/setup"), (HttpMethod.Post, "/ui-api/setup"), (HttpMethod.Get, "/ui-api/setup/checkUser?clientUsername=admin@example.com"), (HttpMethod.Post, "/ui-api/screenshotsSettings?screenshotsEnabled=true") })
         {
             Assert.Equal(HttpStatusCode.Forbidden, (await _server.SendAsync(method, uri, "norole@example.com", "NoRole-1")).StatusCode);
         }

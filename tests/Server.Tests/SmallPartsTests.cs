@@ -226,6 +226,14 @@ public class SmallPartsTests
         Assert.Single(NewContainer(dataDir).GetRequiredService<FileXmlRepository>().GetAllElements());
         Assert.False(File.Exists(badFile));
 
+        var keyFile = Assert.Single(Directory.GetFiles(keyDir, "*.xml"));
+        using (File.Open(keyFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Throws<IOException>(() => NewContainer(dataDir).GetRequiredService<FileXmlRepository>().GetAllElements());
+        }
+
+        Assert.Equal("value", Protector(dataDir).Unprotect(secret));
+
         static IDataProtector Protector(string dataDir)
         {
             var services = new ServiceCollection().AddLogging();

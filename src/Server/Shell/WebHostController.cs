@@ -65,7 +65,7 @@ namespace Server.Shell
                     {
 
                         {
-                            var cts = new CancellationTokenSource();
+                            using var cts = new CancellationTokenSource();
                             cts.CancelAfter(TimeSpan.FromMinutes(3));
                             _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);
                         }

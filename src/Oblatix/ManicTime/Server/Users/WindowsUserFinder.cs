@@ -81,7 +81,8 @@ public class WindowsUserFinder : IWindowsUserFinder
 		try
 		{
 			using PrincipalContext principalContext = new PrincipalContext(contextType);
-			if (UserPrincipal.FindByIdentity(principalContext, id) is UserPrincipal userPrincipal)
+			using UserPrincipal? foundPrincipal = UserPrincipal.FindByIdentity(principalContext, id);
+			if (foundPrincipal is UserPrincipal userPrincipal)
 			{
 				return userPrincipal.DisplayName;
 			}
