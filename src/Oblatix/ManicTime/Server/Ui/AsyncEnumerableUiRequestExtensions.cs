@@ -15,15 +15,14 @@ namespace Oblatix.ManicTime.Server.Ui
 		/// </summary>
 		private static readonly byte[] NewLine = "\n"u8.ToArray();
 
-		public static async Task WriteToNdJsonStreamAsync<T>(this IAsyncEnumerable<T> items, Stream stream, CancellationToken cancellationToken = default(CancellationToken))
+		public static async Task WriteToNdJsonStreamAsync<T>(this IAsyncEnumerable<T> items, Stream stream, CancellationToken cancellationToken = default)
 		{
 			await using ConfiguredCancelableAsyncEnumerable<T>.Enumerator enumerator = items.WithCancellation(cancellationToken).GetAsyncEnumerator();
 			while (await enumerator.MoveNextAsync())
 			{
-				T current = enumerator.Current;
 				// Serialization ignores the token so an item is never written halfway;
 				// cancellation applies at the newline write, flush or next MoveNext.
-				await JsonSerializer.SerializeAsync(stream, (object?)current, typeof(T), Shared.Ui.UiRequestJsonOptions.DefaultNotIndented, CancellationToken.None);
+				await JsonSerializer.SerializeAsync(stream, enumerator.Current, typeof(T), Shared.Ui.UiRequestJsonOptions.DefaultNotIndented, CancellationToken.None);
 				await stream.WriteAsync(NewLine, cancellationToken);
 				// Flushing per item lets the client read each line as it arrives.
 				await stream.FlushAsync(cancellationToken);

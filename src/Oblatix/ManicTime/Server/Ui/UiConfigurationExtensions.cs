@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Builder;
-using System;
 
 namespace Oblatix.ManicTime.Server.Ui;
 
@@ -8,6 +7,6 @@ public static class UiConfigurationExtensions
 	public static IApplicationBuilder UseUi(this IApplicationBuilder app)
 	{
 		// Must run after routing, since the middleware reads route values.
-		return app.UseMiddleware<UiRequestAuthenticationMiddleware>(Array.Empty<object>());
+		return app.UseMiddleware<UiRequestAuthenticationMiddleware>();
 	}
 }

@@ -1,7 +1,6 @@
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using System;
 using System.Collections.Generic;
@@ -33,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
 
 		public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
 		{
-			return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
 		}
 
 		public async Task<ServerUser[]> GetUsersVisibleToCurrentUserAsync(int[]? userIdsToCheck, CancellationToken cancellationToken = default)
@@ -57,7 +56,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
 			{
 				return new ServerUser[1] { _userAccessor.User };
 			}
-			ServerUser[] users = ((userIdsToCheck == null) ? (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false)) : (await _userDatabase.GetUsersAsync(cancellationToken, userIdsToCheck).ConfigureAwait(continueOnCapturedContext: false)));
+			ServerUser[] users = userIdsToCheck == null ? await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false) : await _userDatabase.GetUsersAsync(cancellationToken, userIdsToCheck).ConfigureAwait(false);
 			// ViewUsers on the token grants every requested user.
 			if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ViewUsers))
 			{
@@ -65,9 +64,9 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
 			}
 			// Otherwise the visible ids are team members the user holds ViewUsers over, plus the
 			// user. Asking for 3, 5 and 7 when only 5 is such a member returns user 5.
-			HashSet<int> returnUserIds = (await _teamMembersChecker.GetOtherTeamMembersCurrentUserIsAuthorizedAsync(Operation.ViewUsers, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)).Select((TeamMember a) => a.UserId).Append(_userAccessor.User.UserId)
+			HashSet<int> returnUserIds = (await _teamMembersChecker.GetOtherTeamMembersCurrentUserIsAuthorizedAsync(Operation.ViewUsers, cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).Append(_userAccessor.User.UserId)
 				.ToHashSet();
-			return users.Where((ServerUser a) => returnUserIds.Contains(a.UserId)).ToArray();
+			return users.Where(a => returnUserIds.Contains(a.UserId)).ToArray();
 		}
 	}
 }
