@@ -16,17 +16,17 @@ internal static class XmlEncryptionHelper
     /// The bytes are captured by reference and read at each encrypt or decrypt call. A null array
     /// gets past the configured check and only fails when the encryptor is created.
     /// </summary>
-    internal static void SetKeyBytes(byte[]? invalues)
+    internal static void SetKeyBytes(byte[]? keyBytes)
     {
-        _key = () => invalues;
+        _key = () => keyBytes;
     }
 
-    internal static void SetIvBytes(byte[]? invalues)
+    internal static void SetIvBytes(byte[]? ivBytes)
     {
-        _initVector = () => invalues;
+        _initVector = () => ivBytes;
     }
 
-    public static byte[] EncryptXml(XElement inelement)
+    public static byte[] EncryptXml(XElement element)
     {
         // Both the key and the IV must be set first. Either one missing throws before any file is
         // touched.
@@ -42,7 +42,7 @@ internal static class XmlEncryptionHelper
         // FlushFinalBlock writes the padded last block. Without it the ciphertext would be cut
         // short and could not be decrypted.
         using var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
-        inelement.Save(cs);
+        element.Save(cs);
         cs.FlushFinalBlock();
         ms.Position = 0;
 

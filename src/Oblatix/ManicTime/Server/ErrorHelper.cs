@@ -20,7 +20,7 @@ public class ErrorHelper
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey,
         CancellationToken cancellationToken)
     {
-        var timeline = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        var timeline = await GetTimelineDescriptionAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         if (timeline == null)
         {
             return $"Error on timeline {timelineKey}. {ex}";
@@ -29,7 +29,7 @@ public class ErrorHelper
         return $"Error on timeline {timeline.Item1}, {timeline.Item2}, {timeline.Item3}, {timeline.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey,
+    private async Task<Tuple<string, string, string, string>?> GetTimelineDescriptionAsync(string timelineKey,
         CancellationToken cancellationToken)
     {
         try

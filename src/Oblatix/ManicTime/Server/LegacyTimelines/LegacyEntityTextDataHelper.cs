@@ -64,10 +64,10 @@ public static class LegacyEntityTextDataHelper
     public static string GetTextDataFromActivity(
         string schemaName,
         string entityTypeName,
-        int? relactedActivityId,
+        int? relatedActivityId,
         string? activityNotes,
         ExpandoObject? other) =>
-        GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+        GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
 
     public static string GetTextDataFromGroup(
         string schemaName,
@@ -78,15 +78,15 @@ public static class LegacyEntityTextDataHelper
     private static string GetTextData(
         string schemaName,
         string entityTypeName,
-        int? relactedActivityId,
+        int? relatedActivityId,
         string? activityNotes,
         ExpandoObject? other)
     {
         // Text data is only built when there is at least one value to write: other properties, a
         // related activity id or notes.
-        if (other is not{} is1 || !is1.Any())
+        if (other is not{} otherValues || !otherValues.Any())
         {
-            if (relactedActivityId == null && activityNotes == null)
+            if (relatedActivityId == null && activityNotes == null)
             {
                 return null!;
             }
@@ -102,10 +102,10 @@ public static class LegacyEntityTextDataHelper
         // be written.
         var otherProperties = other as IEnumerable<KeyValuePair<string, object>> ?? Enumerable.Empty<KeyValuePair<string, object>>();
 
-        if (relactedActivityId.HasValue)
+        if (relatedActivityId.HasValue)
         {
             otherProperties = otherProperties.Append(
-                new KeyValuePair<string, object>("RelatedActivityId", relactedActivityId.Value));
+                new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
         }
 
         if (activityNotes != null)

@@ -51,7 +51,7 @@ public static class LegacyEntityValueFactory
             .. LegacyEntityTextDataHelper.GetValuesFromTextData(activity.TextData)
                 .Append(new KeyValuePair<string, object>("name", setName ? activity.DisplayName : null))
                 .Append(new KeyValuePair<string, object>("groupId", activity.GroupId is { } id ? groups[id].EntityId : null))
-                .Append(new KeyValuePair<string, object>("groupListId", activity.GroupListId is {} liId ? groupLists[liId].EntityId : null))
+                .Append(new KeyValuePair<string, object>("groupListId", activity.GroupListId is {} groupListId ? groupLists[groupListId].EntityId : null))
                 .Append(new KeyValuePair<string, object>("isActive", activity.IsActive))
                 .Append(timeInterval.CreateFieldValue())
         ]);

@@ -24,10 +24,10 @@ public class UiRequestAuthenticationMiddleware
 	public async Task Invoke(HttpContext context)
 	{
 		// Only posts to the UI request action that carry a requestName are authenticated here.
-		string? text = GetUiRequestName(context.GetRouteData());
-		if (text != null)
+		string? requestName = GetUiRequestName(context.GetRouteData());
+		if (requestName != null)
 		{
-			await AuthenticateUiRequestAsync(context, text);
+			await AuthenticateUiRequestAsync(context, requestName);
 		}
 		// The next middleware always runs, whether or not authentication succeeded.
 		await _next(context);

@@ -65,11 +65,11 @@ namespace Oblatix.ManicTime.Server.Users
 
         private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
         {
-            var timelineIds = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(x => x.UserId == userId);
+            var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(x => x.UserId == userId);
 
-            foreach (var timelineId in timelineIds)
+            foreach (var timeline in timelines)
             {
-                await _timelineService.DeleteTimelineAsync(timelineId.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
+                await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
             }
         }
 

@@ -15,11 +15,11 @@ public partial class UserService : IUserService
 {
     public async Task DeleteUserDataAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        using var l1 = Profiler.Task("UserService.RemoveAllUserReferences");
+        using var _ = Profiler.Task("UserService.RemoveAllUserReferences");
         // Only timelines, server roles, leaves, notifications, annual leave and the multi-tenant
         // clean-up run inside this user-scoped context; everything after the block runs outside
         // it.
-        using (var l2 = _userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
+        using (_userContextScopeFactory.Create(new UserContext(user, AuthorizationToken.NotSet, SettingsScopes.User(user.UserId))))
         {
             await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
             await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
@@ -29,11 +29,11 @@ public partial class UserService : IUserService
             await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
 
             // All annual leave records are loaded and filtered in memory by employee.
-            var allowedLeaveTypes = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+            var annualLeaves = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
                 .Where(o => o.EmployeeId == user.UserId)
                 .ToArray();
 
-            foreach (var annualLeave in allowedLeaveTypes)
+            foreach (var annualLeave in annualLeaves)
             {
                 await _annualLeaveDatabase
                     .DeleteAsync(annualLeave.Id, CancellationToken.None)

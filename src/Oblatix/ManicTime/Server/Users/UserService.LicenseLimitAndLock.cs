@@ -22,7 +22,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken = default)
         {
-            using var ___ = Profiler.Task("UserService.LockUserAsync");
+            using var _ = Profiler.Task("UserService.LockUserAsync");
 
             var lockUser = (ManicTimeUser)user;
 
@@ -43,19 +43,19 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources,
             CancellationToken cancellationToken = default)
         {
-            using var ___ = Profiler.Task("UserService.GetOrCreateUsersAsync");
+            using var _ = Profiler.Task("UserService.GetOrCreateUsersAsync");
             var result = new List<ServerUser>();
             foreach (var user in userSources)
             {
-                var _ = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-                result.Add(_.ServerUser);
+                var getOrCreateResult = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
+                result.Add(getOrCreateResult.ServerUser);
             }
             return result.ToArray();
         }
 
         public async Task RemoveAllDeletedUserReferences(CancellationToken cancellationToken = default)
         {
-            using var ___ = Profiler.Task("UserService.RemoveAllDeletedUserReferences");
+            using var _ = Profiler.Task("UserService.RemoveAllDeletedUserReferences");
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
             foreach (var user in users.Where(a => a.Deleted))
                 await DeleteUserDataAsync(user, cancellationToken).ConfigureAwait(false);

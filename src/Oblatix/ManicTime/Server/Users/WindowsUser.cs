@@ -50,9 +50,9 @@ public class WindowsUser : IUserSource
 	public async Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
 	{
 		// Without a lookup delegate no directory call is made and the account name is used.
-		string? text = _getDisplayNameBySidAsync == null ? null : await _getDisplayNameBySidAsync(UserKey, cancellationToken).TimeoutAndCancel(timeout, cancellationToken).ConfigureAwait(false);
+		string? displayName = _getDisplayNameBySidAsync == null ? null : await _getDisplayNameBySidAsync(UserKey, cancellationToken).TimeoutAndCancel(timeout, cancellationToken).ConfigureAwait(false);
 		// A null or empty display name falls back to the account name.
-		string fullName = ((!string.IsNullOrEmpty(text)) ? text : Username);
+		string fullName = ((!string.IsNullOrEmpty(displayName)) ? displayName : Username);
 		return new UserDetails(fullName, null);
 	}
 }

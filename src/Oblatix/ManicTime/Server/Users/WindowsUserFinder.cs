@@ -16,8 +16,8 @@ public class WindowsUserFinder : IWindowsUserFinder
 	{
 		// Bare names get the machine's NetBIOS domain prefix; names already qualified with a
 		// backslash or in UPN form are passed as given.
-		string text = ((username.Contains('\\') || username.Contains('@')) ? username : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username);
-		NTAccount identity = new NTAccount(text);
+		string accountName = ((username.Contains('\\') || username.Contains('@')) ? username : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username);
+		NTAccount identity = new NTAccount(accountName);
 		try
 		{
 			// An unknown account makes Translate throw IdentityNotMappedException, a
@@ -50,12 +50,12 @@ public class WindowsUserFinder : IWindowsUserFinder
 			{
 				// The machine is searched before the domain, and the first non-null display name
 				// wins.
-				ContextType[] array = new ContextType[2]
+				ContextType[] contextTypes = new ContextType[2]
 				{
 					ContextType.Machine,
 					ContextType.Domain
 				};
-				foreach (ContextType contextType in array)
+				foreach (ContextType contextType in contextTypes)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 					string? displayName = GetDisplayName(securityIdentifier, contextType);
@@ -100,8 +100,8 @@ public class WindowsUserFinder : IWindowsUserFinder
 		try
 		{
 			// The SID string becomes the key and the translated account name the username.
-			IdentityReference identityReference2 = identityReference.Translate(typeof(NTAccount));
-			return new WindowsUser(identityReference.ToString(), identityReference2.Value, GetDisplayNameAsync);
+			IdentityReference account = identityReference.Translate(typeof(NTAccount));
+			return new WindowsUser(identityReference.ToString(), account.Value, GetDisplayNameAsync);
 		}
 		catch (IdentityNotMappedException)
 		{

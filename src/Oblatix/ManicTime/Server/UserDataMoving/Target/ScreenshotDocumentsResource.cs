@@ -18,11 +18,11 @@ public class ScreenshotDocumentsResource
 	/// <summary>
 	/// Values are copied as given, nulls included.
 	/// </summary>
-	public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
+	public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string? environmentId, DateTimeOffset screenshotTime, long sequence)
 	{
 		return new ScreenshotDocumentsResource
 		{
-			OpenIdConnectUserId = OpenIdConnectUserId,
+			OpenIdConnectUserId = openIdConnectUserId,
 			EnvironmentId = environmentId,
 			ScreenshotTime = screenshotTime,
 			Sequence = sequence
