@@ -63,12 +63,9 @@ namespace Server.Shell
                     });
                     ExecuteAndLogError(() =>
                     {
-
-                        {
-                            using var cts = new CancellationTokenSource();
-                            cts.CancelAfter(TimeSpan.FromMinutes(3));
-                            _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);
-                        }
+                        using var cts = new CancellationTokenSource();
+                        cts.CancelAfter(TimeSpan.FromMinutes(3));
+                        _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);
                     });
                 }
 
@@ -81,11 +78,11 @@ namespace Server.Shell
             }
         }
 
-        private void ExecuteAndLogError(Action a)
+        private void ExecuteAndLogError(Action action)
         {
             try
             {
-                a();
+                action();
             }
             catch (Exception ex)
             {
@@ -133,14 +130,11 @@ namespace Server.Shell
             {
                 ApplicationLog.WriteInfo($"Interactive: {Environment.UserInteractive}");
                 ApplicationLog.WriteInfo($"Host environment type: {HostEnvironment.Type}");
-                
+                var minActivityDate = snapshot.MinActivityDate();
+                if (minActivityDate.HasValue)
                 {
-                    var minActivityDate = snapshot.MinActivityDate();
-                    if (minActivityDate.HasValue)
-                    {
-                        ApplicationLog.WriteInfo("Minimum activity date: {0}",
-                            minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                    }
+                    ApplicationLog.WriteInfo("Minimum activity date: {0}",
+                        minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 }
             }
 
