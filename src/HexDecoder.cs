@@ -10,7 +10,7 @@ internal static class HexDecoder
     {
         // Each table character maps to its position, so its byte value depends on where it sits in
         // the string. ToDictionary throws if a character repeats.
-        CharValues = "0246813579ACEFGIHKMJLONQPSRUTWVZY".Select((char character, int index) => new CharByteEntry<char, byte>(character, (byte)index)).ToDictionary((CharByteEntry<char, byte> entry) => entry.Char, (CharByteEntry<char, byte> entry) => entry.Value);
+        CharValues = "0246813579ACEFGIHKMJLONQPSRUTWVZY".Select((character, index) => new { Char = character, Value = (byte)index }).ToDictionary(entry => entry.Char, entry => entry.Value);
     }
 
     public static byte[] HexStringToBytes(string text)

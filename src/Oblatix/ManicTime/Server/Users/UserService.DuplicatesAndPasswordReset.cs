@@ -30,7 +30,7 @@ public partial class UserService : IUserService
                 : null;
 
             var activeUser = windowsUser != null
-                ? sameUsernameUsers.SingleOrDefault(x => x.WindowsIdentity?.Equals(windowsUser.WindowsIdentity, EActiveDirectoryStringComparison.OrdinalIgnoreCase) == true)
+                ? sameUsernameUsers.SingleOrDefault(x => x.WindowsIdentity?.Equals(windowsUser.WindowsIdentity, StringComparison.OrdinalIgnoreCase) == true)
                   ?? sameUsernameUsers[0]
                 : sameUsernameUsers[0]
                 ;
