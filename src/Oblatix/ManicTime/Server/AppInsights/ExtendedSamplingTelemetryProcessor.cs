@@ -35,12 +35,9 @@ public class ExtendedSamplingTelemetryProcessor(ITelemetryProcessor next, string
         {
             if (telemetry is TraceTelemetry traceTelemetry)
             {
-                var current = traceTelemetry.SeverityLevel;
-                var min = excludedMinSeverityLevel;
-
                 // Uses lifted comparison: a trace with no severity never matches. With a minimum
                 // of Warning, Error and Critical match.
-                return current >= min;
+                return traceTelemetry.SeverityLevel >= excludedMinSeverityLevel;
             }
         }
 
@@ -51,7 +48,7 @@ public class ExtendedSamplingTelemetryProcessor(ITelemetryProcessor next, string
     {
         if (excludedCategories?.Any() == true)
         {
-            if (telemetry is ISupportProperties { Properties: var properties } supportPropertiesTelemetry)
+            if (telemetry is ISupportProperties { Properties: var properties })
             {
                 if (properties.TryGetValue("CategoryName", out var categoryName))
                 {

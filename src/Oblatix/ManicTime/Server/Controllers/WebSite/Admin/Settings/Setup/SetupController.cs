@@ -102,7 +102,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                 : ContextType.Domain;
             try
             {
-                using var context = new System.DirectoryServices.AccountManagement.PrincipalContext(contextType, workgroupOrDomain);
+                using var context = new PrincipalContext(contextType, workgroupOrDomain);
                 return context.ValidateCredentials(username, password);
             }
             catch (Exception e)
